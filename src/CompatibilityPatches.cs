@@ -17,6 +17,12 @@ namespace AutoTractorAI
     internal static class CommonSenseCleanFilthPatch
     {
         /// <summary>
+        /// Harmony skips this patch class when CommonSense.Utility is absent, so PatchAll goes on
+        /// with the other patches.
+        /// </summary>
+        private static bool Prepare() => AccessTools.TypeByName("CommonSense.Utility") != null;
+
+        /// <summary>
         /// Finds, by name, the methods of CommonSense.Utility's nested types whose names contain
         /// the CleanFilthToil marker. If that type is absent, nothing is yielded and no method is
         /// patched.

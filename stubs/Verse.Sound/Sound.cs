@@ -1,0 +1,47 @@
+// Stand-in for the game's sound system: no audio, a sustainer records when it starts, is
+// maintained and ends.
+namespace Verse.Sound
+{
+    public enum MaintenanceType { None, PerTick, PerFrame }
+
+    public struct SoundInfo
+    {
+        public Thing Maker;
+        public MaintenanceType Maintenance;
+
+        public static SoundInfo InMap(Thing maker, MaintenanceType maint = MaintenanceType.None) =>
+            new SoundInfo { Maker = maker, Maintenance = maint };
+    }
+
+    public class Sustainer
+    {
+        public readonly SoundDef def;
+        public readonly SoundInfo info;
+        public readonly int startTick;
+        public int lastMaintainTick = -1;
+        public int maintainCount;
+
+        public Sustainer(SoundDef def, SoundInfo info)
+        {
+            this.def = def;
+            this.info = info;
+            startTick = Find.TickManager.TicksGame;
+        }
+
+        public bool Ended { get; private set; }
+
+        public void Maintain()
+        {
+            maintainCount++;
+            lastMaintainTick = Find.TickManager.TicksGame;
+        }
+
+        public void End() => Ended = true;
+    }
+
+    public static class SoundStarter
+    {
+        public static Sustainer TrySpawnSustainer(this SoundDef soundDef, SoundInfo info) =>
+            soundDef == null ? null : new Sustainer(soundDef, info);
+    }
+}
