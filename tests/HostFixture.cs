@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using AutoTractorAI;
 using Verse;
 using Xunit;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace AutoTractorAI.Tests
 {
-    /// <summary>Harmony patches are process-wide, so the mod is loaded once for every test.</summary>
+    /// <summary>Harmony patches are process-wide, so the mod folder is loaded once for every test.</summary>
     public static class Host
     {
         public static readonly string ModFolder = FindModFolder();
@@ -17,7 +18,7 @@ namespace AutoTractorAI.Tests
         static Host()
         {
             StandInHost.ConfigFolder = Path.Combine(Path.GetTempPath(), "ata-tests-" + Guid.NewGuid().ToString("N"));
-            Mod = new AutoTractorAIMod(new ModContentPack(ModFolder, AutoTractorAIMod.PackageId));
+            Mod = StandInHost.LoadMod(ModFolder).OfType<AutoTractorAIMod>().Single();
         }
 
         private static string FindModFolder()
