@@ -21,6 +21,21 @@ namespace AutoTractorAI.Tests
             Mod = StandInHost.LoadMod(ModFolder).OfType<AutoTractorAIMod>().Single();
         }
 
+        /// <summary>Loads a map from the given map-file lines.</summary>
+        public static Map LoadMap(params string[] lines)
+        {
+            string file = Path.Combine(StandInHost.ConfigFolder, "map-" + Guid.NewGuid().ToString("N") + ".txt");
+            Directory.CreateDirectory(StandInHost.ConfigFolder);
+            File.WriteAllLines(file, lines);
+            Assert.NotNull(Mod);
+            return StandInHost.LoadMap(file);
+        }
+
+        public static T PawnAt<T>(this Map map, int x, int z) where T : Pawn => (T)new IntVec3(x, 0, z).GetFirstPawn(map);
+
+        public static IntVec3[] Cells(int x1, int z1, int x2, int z2) =>
+            Enumerable.Range(x1, x2 - x1 + 1).SelectMany(x => Enumerable.Range(z1, z2 - z1 + 1).Select(z => new IntVec3(x, 0, z))).ToArray();
+
         private static string FindModFolder()
         {
             DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);

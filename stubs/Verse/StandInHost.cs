@@ -10,7 +10,7 @@ using RimWorld;
 
 namespace Verse
 {
-    public static class StandInHost
+    public static partial class StandInHost
     {
         /// <summary>Where mod settings files are read and written.</summary>
         public static string ConfigFolder = Path.Combine(Path.GetTempPath(), "StandInHostConfig");
