@@ -41,7 +41,10 @@ namespace Verse.Sound
 
     public static class SoundStarter
     {
+        /// <summary>The sustainer started last, so a caller can see whether it was maintained and ended.</summary>
+        public static Sustainer LastSustainer;
+
         public static Sustainer TrySpawnSustainer(this SoundDef soundDef, SoundInfo info) =>
-            soundDef == null ? null : new Sustainer(soundDef, info);
+            soundDef == null ? null : LastSustainer = new Sustainer(soundDef, info);
     }
 }

@@ -61,6 +61,37 @@ namespace Verse
             return map;
         }
 
+        /// <summary>
+        /// The game loop on the current map: time advances, colonists' needs fall, pathers move,
+        /// comps tick, jobs think and run, then the map components tick.
+        /// </summary>
+        public static void Tick(int count = 1)
+        {
+            Map map = Find.CurrentMap;
+            for (int n = 0; n < count; n++)
+            {
+                Find.TickManager.TicksGame++;
+                foreach (Pawn pawn in map.mapPawns.AllPawnsSpawned.ToList())
+                {
+                    if (!pawn.Spawned)
+                    {
+                        continue;
+                    }
+                    if (pawn.IsColonist)
+                    {
+                        pawn.needs?.NeedsTrackerTick();
+                    }
+                    pawn.pather.PatherTick();
+                    pawn.Tick();
+                    pawn.jobs.JobTrackerTick();
+                }
+                foreach (MapComponent component in map.components.ToList())
+                {
+                    component.MapComponentTick();
+                }
+            }
+        }
+
         private static void MapCommand(Map map, string[] w)
         {
             switch (w[0])
