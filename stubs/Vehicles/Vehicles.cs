@@ -83,6 +83,20 @@ namespace Vehicles
             return handler.thingOwner.TryAdd(pawn, false);
         }
 
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            bool drafted = ignition.Drafted;
+            Scribe_Values.Look(ref drafted, "drafted");
+            ignition.Drafted = drafted;
+            List<Pawn> aboard = AllPawnsAboard;
+            Scribe_Collections.Look(ref aboard, "aboard", LookMode.Reference);
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs)
+            {
+                aboard?.ForEach(p => handlers[0].thingOwner.TryAdd(p, false));
+            }
+        }
+
         /// <summary>The pawn steps off onto the vehicle's cell and walks on its own again.</summary>
         public void DisembarkPawn(Pawn pawn)
         {

@@ -102,6 +102,19 @@ namespace Verse
             }
         }
 
+        /// <summary>Exposes an object that already exists (a map's managers) under its own element.</summary>
+        public static void Nested(IExposable obj, string label)
+        {
+            if (mode == LoadSaveMode.Saving)
+            {
+                Expose(obj, AddChild(curNode, label));
+            }
+            else if (mode == LoadSaveMode.LoadingVars && Child(label) != null)
+            {
+                Expose(obj, Child(label));
+            }
+        }
+
         internal static XmlElement Child(string label) => curNode?[label];
 
         internal static XmlElement AddChild(XmlElement parent, string label)

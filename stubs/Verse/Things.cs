@@ -86,7 +86,14 @@ namespace Verse
 
         public virtual void ExposeData()
         {
+            string defName = def?.defName;
+            Scribe_Values.Look(ref defName, "def");
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                def = DefDatabase<ThingDef>.GetNamed(defName);
+            }
             Scribe_Values.Look(ref thingIDNumber, "id");
+            ThingMaker.NoteLoadedId(thingIDNumber);
             Scribe_Values.Look(ref stackCount, "stackCount", 1);
             Scribe_Values.Look(ref position, "pos", IntVec3.Invalid);
             Scribe_Values.Look(ref label, "label");
@@ -141,6 +148,10 @@ namespace Verse
         public override void ExposeData()
         {
             base.ExposeData();
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                InitializeComps();
+            }
             for (int i = 0; i < comps.Count; i++)
             {
                 comps[i].PostExposeData();
@@ -223,6 +234,10 @@ namespace Verse
         public override void ExposeData()
         {
             base.ExposeData();
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                InitializeTrackers();
+            }
             Scribe_Values.Look(ref downed, "downed");
             bool player = faction != null;
             Scribe_Values.Look(ref player, "playerFaction");
