@@ -101,8 +101,8 @@ namespace Verse.AI
         public void EndJobWith(JobCondition condition) => pawn.jobs.EndCurrentJob(condition);
 
         /// <summary>
-        /// One tick of the job: a fail condition ends it, else the current toil runs; walking
-        /// toils wait for the pather, instant ones go straight on; after the last the job succeeds.
+        /// One tick of the job: after the last toil it succeeds, a fail condition ends it, else the current toil runs; walking
+        /// toils wait for the pather, instant ones go straight on.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DriverTick()
@@ -110,14 +110,14 @@ namespace Verse.AI
             toils ??= MakeNewToils().ToList();
             while (!ended)
             {
-                if (failConditions.Any(fail => fail()))
-                {
-                    EndJobWith(JobCondition.Incompletable);
-                    return;
-                }
                 if (curToilIndex >= toils.Count)
                 {
                     EndJobWith(JobCondition.Succeeded);
+                    return;
+                }
+                if (failConditions.Any(fail => fail()))
+                {
+                    EndJobWith(JobCondition.Incompletable);
                     return;
                 }
                 Toil toil = toils[curToilIndex];
