@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using AutoTractorAI;
+using Vehicles;
 using Verse;
 using Xunit;
 
@@ -32,6 +33,9 @@ namespace AutoTractorAI.Tests
         }
 
         public static T PawnAt<T>(this Map map, int x, int z) where T : Pawn => (T)new IntVec3(x, 0, z).GetFirstPawn(map);
+
+        public static void Board(this VehiclePawn tractor, Pawn pawn) =>
+            Assert.True(tractor.TryAddPawn(pawn, tractor.GetNextAvailableHandler(pawn, HandlingType.Movement)));
 
         public static IntVec3[] Cells(int x1, int z1, int x2, int z2) =>
             Enumerable.Range(x1, x2 - x1 + 1).SelectMany(x => Enumerable.Range(z1, z2 - z1 + 1).Select(z => new IntVec3(x, 0, z))).ToArray();

@@ -64,7 +64,7 @@ namespace AutoTractorAI.Tests
             Map map = Host.LoadMap("size 6 4", "terrain Soil", "tractor Tractor1 4 1", "colonist Alice 3 1 food=0.1");
             VehiclePawn tractor = map.PawnAt<VehiclePawn>(4, 1);
             Pawn alice = map.PawnAt<Pawn>(3, 1);
-            tractor.TryAddPawn(alice, tractor.GetNextAvailableHandler(alice, HandlingType.Movement));
+            tractor.Board(alice);
             tractor.inventory.innerContainer.TryAdd(Make("MealSimple", 2));
             StandInHost.Tick(3);
 

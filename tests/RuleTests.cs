@@ -20,7 +20,7 @@ namespace AutoTractorAI.Tests
 
         private static TractorWorkSession Start(Map map, VehiclePawn tractor, Pawn driver)
         {
-            tractor.TryAddPawn(driver, tractor.GetNextAvailableHandler(driver, HandlingType.Movement));
+            tractor.Board(driver);
             AutoTractorMapComponent component = map.GetComponent<AutoTractorMapComponent>();
             component.StartSession(tractor, driver);
             return Sessions(component).LastOrDefault();
@@ -161,7 +161,7 @@ namespace AutoTractorAI.Tests
             Map map = Host.LoadMap("size 6 4", "terrain Soil", "tractor Tractor1 4 1", "colonist Alice 3 1 food=0.1");
             VehiclePawn tractor = map.PawnAt<VehiclePawn>(4, 1);
             Pawn alice = map.PawnAt<Pawn>(3, 1);
-            tractor.TryAddPawn(alice, tractor.GetNextAvailableHandler(alice, HandlingType.Movement));
+            tractor.Board(alice);
             ThingOwner cargo = tractor.inventory.innerContainer;
             Thing Add(FoodPreferability preferability, float nutrition, bool plant = false)
             {

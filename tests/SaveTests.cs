@@ -25,7 +25,7 @@ namespace AutoTractorAI.Tests
             idle.GetComp<CompAutoSowTractor>().AutoSowEnabled = false;
             idle.GetComp<CompAutoSowTractor>().ManualControl = true;
             Pawn alice = map.PawnAt<Pawn>(9, 6);
-            tractor.TryAddPawn(alice, tractor.GetNextAvailableHandler(alice, HandlingType.Movement));
+            tractor.Board(alice);
             map.GetComponent<AutoTractorMapComponent>().StartSession(tractor, alice);
             StandInHost.Tick(40);
             string file = Path.Combine(StandInHost.ConfigFolder, "save.xml");

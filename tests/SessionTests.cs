@@ -21,7 +21,7 @@ namespace AutoTractorAI.Tests
         {
             VehiclePawn tractor = map.PawnAt<VehiclePawn>(10, 6);
             Pawn alice = map.PawnAt<Pawn>(9, 6);
-            Assert.True(tractor.TryAddPawn(alice, tractor.GetNextAvailableHandler(alice, HandlingType.Movement)));
+            tractor.Board(alice);
             map.GetComponent<AutoTractorMapComponent>().StartSession(tractor, alice);
             return tractor;
         }

@@ -16,7 +16,6 @@ namespace RimWorld
     public class JobDef : Def
     {
         public Type driverClass;
-        public string reportString;
     }
 
     public class WorkGiverDef : Def
@@ -24,8 +23,6 @@ namespace RimWorld
         public Type giverClass;
         public WorkTypeDef workType;
         public int priorityInType;
-        public string verb;
-        public string gerund;
         private WorkGiver worker;
 
         public WorkGiver Worker

@@ -13,7 +13,6 @@ namespace Vehicles
 
     public class VehicleRole
     {
-        public string label = "driver";
         public HandlingType HandlingTypes = HandlingType.Movement;
         public int Slots = 1;
     }

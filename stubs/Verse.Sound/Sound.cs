@@ -1,4 +1,4 @@
-// Stand-in for the game's sound system: no audio, a sustainer records when it starts, is
+// Stand-in for the game's sound system: no audio, a sustainer records that it is
 // maintained and ends.
 namespace Verse.Sound
 {
@@ -17,24 +17,17 @@ namespace Verse.Sound
     {
         public readonly SoundDef def;
         public readonly SoundInfo info;
-        public readonly int startTick;
-        public int lastMaintainTick = -1;
         public int maintainCount;
 
         public Sustainer(SoundDef def, SoundInfo info)
         {
             this.def = def;
             this.info = info;
-            startTick = Find.TickManager.TicksGame;
         }
 
         public bool Ended { get; private set; }
 
-        public void Maintain()
-        {
-            maintainCount++;
-            lastMaintainTick = Find.TickManager.TicksGame;
-        }
+        public void Maintain() => maintainCount++;
 
         public void End() => Ended = true;
     }

@@ -31,12 +31,6 @@ namespace Verse
             all.Add(def);
         }
 
-        public static void Clear()
-        {
-            byName.Clear();
-            all.Clear();
-        }
-
         public static T GetNamedSilentFail(string defName)
         {
             return defName != null && byName.TryGetValue(defName, out T def) ? def : null;
@@ -56,7 +50,6 @@ namespace Verse
         public IngestibleProperties ingestible;
         public RaceProperties race;
         public List<StatModifier> statBases = new List<StatModifier>();
-        public int stackLimit = 1;
     }
 
     public class StatModifier

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Xml;
 
 namespace Verse
@@ -171,35 +172,10 @@ namespace Verse
 
     public static class GenTypes
     {
-        public static Type GetTypeInAnyAssembly(string name)
-        {
-            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type found = assembly.GetType(name, false);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type[] types;
-                try
-                {
-                    types = assembly.GetTypes();
-                }
-                catch (System.Reflection.ReflectionTypeLoadException e)
-                {
-                    types = Array.FindAll(e.Types, t => t != null);
-                }
-                Type byShortName = Array.Find(types, t => t.Name == name);
-                if (byShortName != null)
-                {
-                    return byShortName;
-                }
-            }
-            return null;
-        }
+        /// <summary>By full name first, then by short name, as def files name their classes.</summary>
+        public static Type GetTypeInAnyAssembly(string name) =>
+            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).FirstOrDefault(t => t != null)
+            ?? StandInHost.AllTypes().FirstOrDefault(t => t.Name == name);
     }
 
     public static class Scribe_Values

@@ -15,16 +15,10 @@ namespace Verse
         /// <summary>Where mod settings files are read and written.</summary>
         public static string ConfigFolder = Path.Combine(Path.GetTempPath(), "StandInHostConfig");
 
-        /// <summary>The host's own lines (jobs started and ended, meals), kept for callers to read.</summary>
-        public static readonly List<string> Reports = new List<string>();
-
         private static readonly List<Action> defCrossRefs = new List<Action>();
 
-        public static void Report(string line)
-        {
-            Reports.Add(line);
-            Console.WriteLine("  [host] " + line);
-        }
+        /// <summary>The host's own lines: jobs started and ended, meals.</summary>
+        public static void Report(string line) => Console.WriteLine("  [host] " + line);
 
         /// <summary>
         /// Loads the host's defs and the mod's Defs/ into one document, applies the mod's Patches/,
@@ -75,8 +69,7 @@ namespace Verse
             XmlDocument about = new XmlDocument();
             about.Load(Path.Combine(modFolder, "About", "About.xml"));
             ModContentPack content = new ModContentPack(modFolder, about.DocumentElement["packageId"].InnerText);
-            return AllTypes().Where(t => typeof(Mod).IsAssignableFrom(t) && !t.IsAbstract)
-                .Select(t => (Mod)Activator.CreateInstance(t, content)).ToList();
+            return InstancesOfEach<Mod>(content);
         }
 
         /// <summary>The game loads the mods' assemblies; here they sit beside the host.</summary>
@@ -97,6 +90,11 @@ namespace Verse
                 }
             }
         }
+
+        /// <summary>One of each concrete subclass of T in the loaded assemblies, made with the given argument.</summary>
+        internal static List<T> InstancesOfEach<T>(object ctorArg) => AllTypes()
+            .Where(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract)
+            .Select(t => (T)Activator.CreateInstance(t, ctorArg)).ToList();
 
         internal static IEnumerable<Type> AllTypes() => AppDomain.CurrentDomain.GetAssemblies().SelectMany(a =>
         {

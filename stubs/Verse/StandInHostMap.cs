@@ -54,10 +54,7 @@ namespace Verse
             {
                 throw new InvalidDataException(mapFile + ": no size line");
             }
-            foreach (Type type in AllTypes().Where(t => typeof(MapComponent).IsAssignableFrom(t) && !t.IsAbstract))
-            {
-                map.components.Add((MapComponent)Activator.CreateInstance(type, map));
-            }
+            map.components.AddRange(InstancesOfEach<MapComponent>(map));
             return map;
         }
 

@@ -60,8 +60,7 @@ namespace Verse
                     walls.ForEach(c => map.walls[map.CellIndex(c)] = true);
                     things.ForEach(t => GenSpawn.Spawn(t, t.Position, map));
                     conditions.ForEach(d => map.gameConditionManager.ActiveConditions.Add(DefDatabase<GameConditionDef>.GetNamed(d)));
-                    map.components.AddRange(AllTypes().Where(t => typeof(MapComponent).IsAssignableFrom(t) && !t.IsAbstract)
-                        .Select(t => (MapComponent)Activator.CreateInstance(t, map)));
+                    map.components.AddRange(InstancesOfEach<MapComponent>(map));
                 }
                 if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs)
                 {

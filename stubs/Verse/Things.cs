@@ -10,7 +10,7 @@ namespace Verse
 {
     public interface IThingHolder { }
 
-    public enum ThingPlaceMode { Direct, Near }
+    public enum ThingPlaceMode { Direct }
 
     public class Thing : ILoadReferenceable, IExposable
     {
