@@ -39,8 +39,13 @@ catch (Exception e) when (e is IOException || e is InvalidDataException)
     Console.WriteLine(e.Message);
     return 1;
 }
+VehiclePawn tractor = map.mapPawns.AllPawnsSpawned.OfType<VehiclePawn>().FirstOrDefault();
+if (tractor == null)
+{
+    Console.WriteLine($"{mapFile}: the map file has no tractor");
+    return 1;
+}
 Console.WriteLine($"== Map {Path.GetFileName(mapFile)}: {map.Size.x}x{map.Size.z}, {map.mapPawns.AllPawnsSpawned.Count} pawns");
-VehiclePawn tractor = map.mapPawns.AllPawnsSpawned.OfType<VehiclePawn>().First();
 IntVec3[] growCells = map.zoneManager.AllZones.OfType<Zone_Growing>().SelectMany(z => z.Cells).ToArray();
 
 new Designator_TractorWorkZone().ProcessInput(null);
@@ -91,7 +96,8 @@ for (int step = 0; step < 200; step++)
     {
         break;
     }
-}Console.WriteLine($"{tractor.LabelShort} parked at {tractor.Position}, on cooldown: {map.GetComponent<AutoTractorMapComponent>().IsVehicleOnCooldown(tractor)}");
+}
+Console.WriteLine($"{tractor.LabelShort} parked at {tractor.Position}, on cooldown: {map.GetComponent<AutoTractorMapComponent>().IsVehicleOnCooldown(tractor)}");
 
 Console.WriteLine("== Settings page");
 Listing_Standard.SliderInput.Enqueue(5);
