@@ -132,14 +132,14 @@ namespace AutoTractorAI
 
             TractorWorkUtility.RemovePlantHarvestDesignations(plant, map);
             // Plants that die on harvest, or that were marked for cutting, are removed. Other
-            // plants stay, and their growth is set to the species' minimum harvest growth.
+            // plants stay, and their growth is set to the species' growth after harvest.
             if (plant.def.plant.HarvestDestroys || cutDesignated)
             {
                 plant.Destroy();
             }
             else
             {
-                plant.Growth = plant.def.plant.harvestMinGrowth;
+                plant.Growth = plant.def.plant.harvestAfterGrowth;
             }
 
             return plantHarvested;

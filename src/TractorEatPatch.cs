@@ -1,6 +1,6 @@
 /*
  * Postfix on the game's food job giver that acts only when that giver produced no job, for a
- * spawned, hungry pawn held by a vehicle recognised as a tractor. It first asks FoodUtility for
+ * hungry pawn held, on a map, by a vehicle recognised as a tractor. It first asks FoodUtility for
  * the best food the pawn can reach through its inventory, then scans the tractor's container
  * itself. The chosen item becomes an ingest job sized to the pawn's hunger.
  */
@@ -27,8 +27,7 @@ namespace AutoTractorAI
             if (__result != null ||
                 pawn?.needs?.food == null ||
                 pawn.needs.food.CurCategory < HungerCategory.Hungry ||
-                !pawn.Spawned ||
-                pawn.Map == null ||
+                pawn.MapHeld == null ||
                 pawn.ParentHolder is not VehiclePawn tractor ||
                 !TractorZoneUtility.IsTractor(tractor))
             {

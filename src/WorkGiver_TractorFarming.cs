@@ -171,12 +171,13 @@ namespace AutoTractorAI
         {
             storeCell = IntVec3.Invalid;
             int now = Find.TickManager.TicksGame;
-            // A cached entry is reused only for the same tractor, the very same cargo object and
-            // an age under 90 ticks. An entry stored at tick 1000 serves ticks 1000 to 1089 and is
-            // replaced at 1090. Failed searches are cached too, so a tractor with no storage is
-            // not searched again inside that window.
+            // A cached entry is reused only for the same tractor and pawn, the very same cargo
+            // object and an age under 90 ticks. An entry stored at tick 1000 serves ticks 1000 to
+            // 1089 and is replaced at 1090. Failed searches are cached too, so a tractor with no
+            // storage is not searched again inside that window.
             if (storeCellCache.TryGetValue(vehicle, out CachedStoreCell cached)
                 && ReferenceEquals(cached.cargo, cargo)
+                && ReferenceEquals(cached.pawn, pawn)
                 && now - cached.tick < StoreCellCacheTicks)
             {
                 storeCell = cached.cell;
@@ -196,6 +197,7 @@ namespace AutoTractorAI
             {
                 tick = now,
                 cargo = cargo,
+                pawn = pawn,
                 found = found,
                 cell = storeCell
             };
@@ -207,6 +209,7 @@ namespace AutoTractorAI
         {
             public int tick;
             public Thing cargo;
+            public Pawn pawn;
             public bool found;
             public IntVec3 cell;
         }

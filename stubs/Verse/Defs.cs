@@ -76,6 +76,7 @@ namespace Verse
         public ThingDef harvestedThingDef;
         public float harvestYield;
         public float harvestMinGrowth = 0.65f;
+        public float harvestAfterGrowth;
         public bool harvestDestroys = true;
         public float fertilityMin = 0.7f;
         public bool completelyIgnoreFertility;
