@@ -89,9 +89,9 @@ namespace AutoTractorAI
 
             // Kept before the plant may be destroyed below, and returned so the caller can resow
             // the same species.
-            ThingDef plantHarvested = plant.def;
-            ThingDef plantHarvestDef = plant.def.plant.harvestedThingDef;
-            if (plantHarvestDef == null)
+            ThingDef harvestedPlantDef = plant.def;
+            ThingDef harvestedThingDef = plant.def.plant.harvestedThingDef;
+            if (harvestedThingDef == null)
             {
                 if (AutoTractorLog.DiagnosticsEnabled)
                 {
@@ -102,7 +102,7 @@ namespace AutoTractorAI
                 return null;
             }
 
-            Thing thing = ThingMaker.MakeThing(plantHarvestDef);
+            Thing thing = ThingMaker.MakeThing(harvestedThingDef);
             // Yield is scaled by the vehicle's plantYield and rounded. A plant yielding 10 now
             // with plantYield 1.5 gives a stack of 15, while 0.3 with plantYield 1 rounds to 0.
             thing.stackCount = Mathf.RoundToInt(plant.YieldNow() * farmComp.Props.plantYield);
@@ -142,7 +142,7 @@ namespace AutoTractorAI
                 plant.Growth = plant.def.plant.harvestAfterGrowth;
             }
 
-            return plantHarvested;
+            return harvestedPlantDef;
         }
 
         private static void TrySow(

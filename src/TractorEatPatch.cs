@@ -70,7 +70,7 @@ namespace AutoTractorAI
             // candidate always beats the starting -1.
             Thing best = null;
             float bestScore = -1f;
-            foreach (Thing candidate in (System.Collections.IEnumerable)tractor.inventory.innerContainer)
+            foreach (Thing candidate in tractor.inventory.innerContainer)
             {
                 if (!IsValidFood(pawn, candidate))
                 {

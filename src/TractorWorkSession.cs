@@ -158,8 +158,7 @@ namespace AutoTractorAI
                 if (!TractorZoneUtility.TryFindNextWorkCell(vehicle, farmComp, failedWorkCells, out targetCell))
                 {
                     AutoTractorLog.Diagnostic("No reachable pending work cell found; parking " + AutoTractorLog.Label(vehicle) + ", failedTargets=" + failedWorkCells.Count);
-                    AutoTractorMapComponent component = map.GetComponent<AutoTractorMapComponent>();
-                    component.CooldownVehicle(vehicle, 2500);
+                    map.GetComponent<AutoTractorMapComponent>().CooldownVehicle(vehicle, 2500);
                     BeginParking(farmComp);
                     return;
                 }
